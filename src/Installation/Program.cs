@@ -135,29 +135,30 @@ namespace LormeTia.Installation
             bool hostedInstall = args.Length > 0 && string.Equals(args[0], "--hosted-install", StringComparison.OrdinalIgnoreCase);
             if (!previewInstall && !hostedInstall) return;
             // Minimum argument counts, including the mode flag. Hosted mode needs 6: flag,
-            // resource root, install root, version, shortcut name and size in MB. Preview mode
-            // needs 4: flag, install root, version and shortcut name. With fewer arguments Run
-            // exits silently.
+            // control file, install folder, version, installer name and host process id. Preview
+            // mode needs 4: flag, install folder, version and installer name. With fewer arguments
+            // Run exits silently.
             if (args.Length < (hostedInstall ? 6 : 4)) return;
 
             // The positions of the shared arguments shift by one between modes, because only
-            // hosted mode has a resource root at index 1. In preview mode the resource root is
+            // hosted mode has a control file at index 1. In preview mode the control file is
             // passed on as an empty string.
-            string resourceRoot = hostedInstall ? args[1] : string.Empty;
+            string installControlPath = hostedInstall ? args[1] : string.Empty;
             string installRoot = args[hostedInstall ? 2 : 1];
             string version = args[hostedInstall ? 3 : 2];
-            string shortcutName = args[hostedInstall ? 4 : 3];
-            int uninstallTotalMB = 0;
-            // If the size argument does not parse as an int, TryParse sets uninstallTotalMB to 0
-            // and no error is raised. Examples: "512" gives 512, and "abc" or "" gives 0. Preview
-            // mode always passes 0.
-            if (hostedInstall) int.TryParse(args[5], out uninstallTotalMB);
+            string installerName = args[hostedInstall ? 4 : 3];
+            int installHostProcessId = 0;
+            // If the process id argument does not parse as an int, TryParse sets
+            // installHostProcessId to 0 and no error is raised. Examples: "512" gives 512, and
+            // "abc" or "" gives 0. Preview mode always passes 0.
+            if (hostedInstall) int.TryParse(args[5], out installHostProcessId);
             // The icon path is optional in hosted mode. It is read only when a seventh argument
             // exists, and is empty otherwise.
-            string uninstallIconPath = hostedInstall && args.Length > 6 ? args[6] : string.Empty;
-            // The preview state is optional in preview mode. It is read only when a fifth argument
-            // exists, for example "--preview C:\\X 1.0 TaldaNo complete". Otherwise it is empty.
-            string previewState = previewInstall && args.Length > 4 ? args[4] : string.Empty;
+            string iconPath = hostedInstall && args.Length > 6 ? args[6] : string.Empty;
+            // The snapshot folder is optional in preview mode. It is read only when a fifth
+            // argument exists, for example "--preview C:\\X 1.0 TaldaNo.exe C:\\Shots". Otherwise it
+            // is empty.
+            string snapshotDirectory = previewInstall && args.Length > 4 ? args[4] : string.Empty;
 
             // The Application must be created before any window is built or run. app.Run then
             // blocks until the message loop ends.
@@ -171,7 +172,7 @@ namespace LormeTia.Installation
             EnforceMinimumFontSize((DependencyObject)window.Content);
             // The controller receives every parsed argument along with the window. The instance is
             // not kept in a variable here.
-            new InstallerController(window, installRoot, version, shortcutName, previewInstall, previewState, resourceRoot, uninstallTotalMB, uninstallIconPath);
+            new InstallerController(window, installRoot, iconPath, version, previewInstall, snapshotDirectory, installControlPath, installHostProcessId, installerName);
             app.Run(window);
         }
 
