@@ -54,14 +54,14 @@ namespace LormeTia {
         /// Returns null for a missing file, bad JSON or a top-level value that is not an object, so
         /// callers treat all three the same way.
         /// </summary>
-        private static Dictionary<string, object> ReadJson(string path) {
+        internal static Dictionary<string, object> ReadJson(string path) {
             try {
                 var value = new System.Web.Script.Serialization.JavaScriptSerializer()
                     .DeserializeObject(File.ReadAllText(path, Encoding.UTF8).TrimStart('\uFEFF'));
                 return value as Dictionary<string, object>;
             } catch { return null; }
         }
-        private static string Text(Dictionary<string, object> source, string key) {
+        internal static string Text(Dictionary<string, object> source, string key) {
             // A null source, an absent key or a null value all give an empty string; other values
             // such as numbers go through Convert.ToString.
             object value; return source != null && source.TryGetValue(key, out value) ? Convert.ToString(value) ?? string.Empty : string.Empty;
