@@ -100,7 +100,7 @@ namespace LormeTia {
         }
 
         private static object Value(Dictionary<string, object> source, string key) {
-            object value; return key != null && source.TryGetValue(key, out value) ? value : null;
+            object value; return source.TryGetValue(key, out value) ? value : null;
         }
 
         private static Dictionary<string, object> Reply(int status, string message, object data) {
