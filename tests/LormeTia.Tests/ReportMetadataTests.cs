@@ -62,16 +62,18 @@ namespace LormeTia.Tests {
 
         [Fact]
         public void ComputerInfoFallsBackToThePlaceholderOnAFailureOrATimeout() {
-            var failed = ReportMetadata.ReadComputerInfoSafely(() => { throw new InvalidOperationException(); }, 1000);
-            var slow = ReportMetadata.ReadComputerInfoSafely(() => { Thread.Sleep(3000); return new Dictionary<string, object> { {"System", "late"} }; }, 50);
+            var read = new Dictionary<string, object> { {"System", "read"} };
+            Assert.Same(read, ReportMetadata.ReadComputerInfoSafely(() => read, 10000));
+            var release = new ManualResetEventSlim();
+            var failed = ReportMetadata.ReadComputerInfoSafely(() => { throw new InvalidOperationException(); }, 10000);
+            var slow = ReportMetadata.ReadComputerInfoSafely(() => { release.Wait(); return read; }, 50);
+            release.Set();
             foreach (var placeholder in new[] { failed, slow }) {
                 Assert.Equal(19, placeholder.Count);
                 Assert.Equal("windows", placeholder["System"]);
                 Assert.Equal("win32", placeholder["Platform"]);
                 Assert.Equal("", placeholder["MachineGuid"]);
             }
-            var read = new Dictionary<string, object> { {"System", "read"} };
-            Assert.Same(read, ReportMetadata.ReadComputerInfoSafely(() => read, 1000));
         }
     }
 }
