@@ -87,8 +87,8 @@ namespace LormeTia {
             }
             Dictionary<string, object> answer;
             try { answer = serializer.DeserializeObject(text) as Dictionary<string, object>; } catch { answer = null; }
-            if (answer == null || Convert.ToString(Value(answer, "status"), CultureInfo.InvariantCulture) != "1") {
-                string message = answer == null ? null : Convert.ToString(Value(answer, "message"), CultureInfo.InvariantCulture);
+            if (ReportMetadata.Text(answer, "status") != "1") {
+                string message = ReportMetadata.Text(answer, "message");
                 throw new InvalidOperationException(string.IsNullOrWhiteSpace(message) ? "服务暂时不可用，请稍后重试。" : message);
             }
             return answer;

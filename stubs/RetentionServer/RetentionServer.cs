@@ -77,8 +77,7 @@ namespace LormeTia {
             string phone = Convert.ToString(Value(body, "phone"));
             var account = Value(accounts, phone) as Dictionary<string, object>;
             if (path == "/api/v1/client/uninstall/check") {
-                if (account == null) return Reply(1, "ok", null);
-                return Reply(1, "ok", new Dictionary<string, object> {
+                return Reply(1, "ok", account == null ? null : new Dictionary<string, object> {
                     {"audience", Value(account, "audience")}, {"balance", Value(account, "balance")}, {"isRecharged", Value(account, "isRecharged")},
                     {"tokenRewardClaimed", claims.Contains(phone + "|token_5")}, {"cashRewardClaimed", claims.Contains(phone + "|cash_3")}
                 });

@@ -31,10 +31,10 @@ namespace LormeTia {
             try {
                 Directory.CreateDirectory(Read(control, "path"));
                 for (int step = 1; step <= 7; step++) {
-                    Write(control, request, unicode, sections + "[progress]\r\nstep=" + step + "\r\n");
+                    sections = "\r\n[progress]\r\nstep=" + step + "\r\n";
+                    Write(control, request, unicode, sections);
                     Thread.Sleep(400);
                 }
-                sections += "[progress]\r\nstep=7\r\n";
             } catch (Exception exception) {
                 Console.WriteLine(exception.Message);
                 code = 1;
