@@ -38,8 +38,8 @@ namespace LormeTia {
                 Audience = Convert.ToInt32(Value(data, "audience"), CultureInfo.InvariantCulture),
                 Balance = Convert.ToDecimal(Value(data, "balance"), CultureInfo.InvariantCulture),
                 IsRecharged = Convert.ToBoolean(Value(data, "isRecharged"), CultureInfo.InvariantCulture),
-                CanClaimToken = !Convert.ToBoolean(Value(data, "tokenRewardClaimed"), CultureInfo.InvariantCulture),
-                CanClaimCash = !Convert.ToBoolean(Value(data, "cashRewardClaimed"), CultureInfo.InvariantCulture)
+                CanClaimToken = Convert.ToBoolean(Value(data, "canClaimToken"), CultureInfo.InvariantCulture),
+                CanClaimCash = Convert.ToBoolean(Value(data, "canClaimCash"), CultureInfo.InvariantCulture)
             };
         }
 

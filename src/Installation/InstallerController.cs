@@ -161,6 +161,7 @@ namespace LormeTia.Installation
             retryButton.Click += (param0, param1) =>
             {
                 window.Height = customInstallPanel.Visibility == Visibility.Visible ? 480 : 420;
+                installButton.IsEnabled = agreementCheckBox.IsChecked == true;
                 ShowPage(welcomePage);
             };
             cancelButton.Click += (param0, param1) =>

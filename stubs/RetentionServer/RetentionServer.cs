@@ -79,7 +79,7 @@ namespace LormeTia {
             if (path == "/api/v1/client/uninstall/check") {
                 return Reply(1, "ok", account == null ? null : new Dictionary<string, object> {
                     {"audience", Value(account, "audience")}, {"balance", Value(account, "balance")}, {"isRecharged", Value(account, "isRecharged")},
-                    {"tokenRewardClaimed", claims.Contains(phone + "|token_5")}, {"cashRewardClaimed", claims.Contains(phone + "|cash_3")}
+                    {"canClaimToken", CanClaim(phone, account, "token_5")}, {"canClaimCash", CanClaim(phone, account, "cash_3")}
                 });
             }
             if (path == "/api/v1/client/uninstall/retention-claim") {
@@ -87,7 +87,9 @@ namespace LormeTia {
                 string reward = rewardType == "token_5" ? "5 元 Token" : rewardType == "cash_3" ? "3 元现金红包" : null;
                 if (account == null) { code = 404; return Reply(0, "未找到该账户", null); }
                 if (reward == null) { code = 400; return Reply(0, "未知的奖励类型", null); }
-                if (!claims.Add(phone + "|" + rewardType)) { code = 409; return Reply(0, "已领取过该奖励", null); }
+                if (claims.Contains(phone + "|" + rewardType)) { code = 409; return Reply(0, "已领取过该奖励", null); }
+                if (!CanClaim(phone, account, rewardType)) { code = 403; return Reply(0, "该账户没有此奖励", null); }
+                claims.Add(phone + "|" + rewardType);
                 return Reply(1, "已领取 " + reward, null);
             }
             if (path == "/api/v1/client/uninstall/report") {
@@ -96,6 +98,15 @@ namespace LormeTia {
             }
             code = 404;
             return Reply(0, "未知的接口", null);
+        }
+
+        /// <summary>
+        /// What this account may still claim: the token offer (audience 0) token_5, the cash offer
+        /// (audience 1) cash_3, each once; the balance audience (2) nothing.
+        /// </summary>
+        private bool CanClaim(string phone, Dictionary<string, object> account, string rewardType) {
+            int audience = Convert.ToInt32(Value(account, "audience"));
+            return audience == (rewardType == "token_5" ? 0 : 1) && !claims.Contains(phone + "|" + rewardType);
         }
 
         private static object Value(Dictionary<string, object> source, string key) {

@@ -54,7 +54,7 @@ namespace LormeTia.Tests {
             Assert.Equal(1, state.Audience);
             Assert.Equal(12.5m, state.Balance);
             Assert.False(state.IsRecharged);
-            Assert.True(state.CanClaimToken && state.CanClaimCash);
+            Assert.True(state.CanClaimCash && !state.CanClaimToken);
             Assert.Null(api.Query("13900000000"));
         }
 
@@ -65,8 +65,7 @@ namespace LormeTia.Tests {
             var repeat = Assert.Throws<InvalidOperationException>(() => api.Claim("13800000000", "token_5"));
             Assert.Equal("已领取过该奖励", repeat.Message);
             RetentionState state = api.Query("13800000000");
-            Assert.False(state.CanClaimToken);
-            Assert.True(state.CanClaim);
+            Assert.False(state.CanClaim);
         }
 
         [Fact]
