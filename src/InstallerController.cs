@@ -164,6 +164,7 @@ namespace LormeTia
                 // This restores the height that matches whether the custom-location panel is open
                 // (480 vs 420).
                 window.Height = customInstallPanel.Visibility == Visibility.Visible ? 480 : 420;
+                installButton.IsEnabled = agreementCheckBox.IsChecked == true;
                 ShowPage(welcomePage);
             };
             // This posts no statistics. It writes cancel, if still possible, and closes
@@ -477,11 +478,12 @@ namespace LormeTia
             {
                 if (installHostProcessId > 0) host = Process.GetProcessById(installHostProcessId);
             }
-            catch { }
+            catch { TryDeleteInstallControl(); return -1; }
             // This polls the shared INI file every 180 ms until the host writes an integer to
-            // [result] code. The loop ends early with −1 only when the host process is known and
-            // has exited or cannot be queried. If no host id was given, the loop never ends unless
-            // a result appears.
+            // [result] code. Like a host that cannot be found above, a host that has exited or
+            // cannot be queried ends the loop with −1. If no host id was given, the loop never ends
+            // unless a result appears.
+            using (host)
             while (true)
             {
                 StringBuilder buffer = new StringBuilder(32);
@@ -612,10 +614,11 @@ namespace LormeTia
                 StringBuilder stepBuffer = new StringBuilder(16);
                 GetPrivateProfileString("progress", "step", string.Empty, stepBuffer, (uint)stepBuffer.Capacity, installControlPath);
                 int serverStep;
-                // Only a strictly higher step is accepted, so a stale or rewritten value in the
-                // control file can never move the progress backwards. The step is capped at 7, the
-                // final step that the tables and UpdateProgress know about.
-                if (int.TryParse(stepBuffer.ToString(), out serverStep) && serverStep > currentInstallStep)
+                // Only a strictly higher step is accepted, and none once the result has set the bar
+                // to 100, so a stale or rewritten value in the control file can never move the
+                // progress backwards. The step is capped at 7, the final step that the tables and
+                // UpdateProgress know about.
+                if (!installCompletionPending && int.TryParse(stepBuffer.ToString(), out serverStep) && serverStep > currentInstallStep)
                 {
                     currentInstallStep = Math.Min(7, serverStep);
                     minimumInstallProgress = GetCompletedInstallProgress(currentInstallStep);

@@ -499,7 +499,10 @@ namespace LormeTia.Installation
             }
             catch
             {
+                TryDeleteInstallControl();
+                return -1;
             }
+            using (hostProcess)
             while (true)
             {
                 StringBuilder buffer = new StringBuilder(32);
@@ -610,7 +613,7 @@ namespace LormeTia.Installation
                 StringBuilder buffer = new StringBuilder(16);
                 GetPrivateProfileString("progress", "step", string.Empty, buffer, (uint)buffer.Capacity, installControlPath);
                 int step;
-                if (int.TryParse(buffer.ToString(), out step) && step > currentInstallStep)
+                if (!installCompletionPending && int.TryParse(buffer.ToString(), out step) && step > currentInstallStep)
                 {
                     currentInstallStep = Math.Min(7, step);
                     minimumInstallProgress = GetCompletedInstallProgress(currentInstallStep);
