@@ -613,14 +613,14 @@ namespace LormeTia
                 nextInstallStatePollUtc = now.AddMilliseconds(100);
                 StringBuilder stepBuffer = new StringBuilder(16);
                 GetPrivateProfileString("progress", "step", string.Empty, stepBuffer, (uint)stepBuffer.Capacity, installControlPath);
-                int serverStep;
+                int step;
                 // Only a strictly higher step is accepted, and none once the result has set the bar
                 // to 100, so a stale or rewritten value in the control file can never move the
                 // progress backwards. The step is capped at 7, the final step that the tables and
                 // UpdateProgress know about.
-                if (!installCompletionPending && int.TryParse(stepBuffer.ToString(), out serverStep) && serverStep > currentInstallStep)
+                if (!installCompletionPending && int.TryParse(stepBuffer.ToString(), out step) && step > currentInstallStep)
                 {
-                    currentInstallStep = Math.Min(7, serverStep);
+                    currentInstallStep = Math.Min(7, step);
                     minimumInstallProgress = GetCompletedInstallProgress(currentInstallStep);
                     targetInstallProgress = GetInstallProgressCeiling(currentInstallStep);
                     UpdateProgress();
@@ -790,8 +790,7 @@ namespace LormeTia
             deadlineTimer.Start();
             Task.Factory.StartNew(delegate
             {
-                Dictionary<string, object> payload = BuildPreInstallActionPayload(action);
-                TryPostPreInstallAction(payload);
+                TryPostPreInstallAction(BuildPreInstallActionPayload(action));
             }).ContinueWith(delegate(Task task)
             {
                 deadlineTimer.Stop();
@@ -849,8 +848,7 @@ namespace LormeTia
             deadlineTimer.Start();
             Task.Factory.StartNew(delegate
             {
-                Dictionary<string, object> payload = BuildInstallActionPayload(action);
-                TryPostInstallAction(payload);
+                TryPostInstallAction(BuildInstallActionPayload(action));
             }).ContinueWith(delegate(Task task)
             {
                 deadlineTimer.Stop();

@@ -126,7 +126,7 @@ namespace LormeTia.Installation
             progressHeadline = (TextBlock)window.FindName("ProgressHeadline");
             progressTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
             progressTimer.Tick += AdvanceProgress;
-            windowSurface.SizeChanged += (param0, param1) => { UpdateWindowClip(); };
+            windowSurface.SizeChanged += (sender, eventArgs) => { UpdateWindowClip(); };
 
             installPathText.Text = installPath;
             ((TextBlock)window.FindName("VersionText")).Text = string.IsNullOrWhiteSpace(version) ? string.Empty : "v" + version;
@@ -141,8 +141,8 @@ namespace LormeTia.Installation
             {
                 if (eventArgs.ButtonState == MouseButtonState.Pressed) window.DragMove();
             };
-            ((Button)window.FindName("MinimizeButton")).Click += (param0, param1) => { window.WindowState = WindowState.Minimized; };
-            closeButton.Click += (param0, param1) =>
+            ((Button)window.FindName("MinimizeButton")).Click += (sender, eventArgs) => { window.WindowState = WindowState.Minimized; };
+            closeButton.Click += (sender, eventArgs) =>
             {
                 if (completePage.Visibility == Visibility.Visible)
                 {
@@ -152,25 +152,25 @@ namespace LormeTia.Installation
                 if (!installing) BeginPreInstallAction("close");
             };
             browseButton.Click += Browse;
-            installButton.Click += (param0, param1) => { BeginPreInstallAction("install"); };
-            agreementCheckBox.Checked += (param0, param1) => { installButton.IsEnabled = true; };
-            agreementCheckBox.Unchecked += (param0, param1) => { installButton.IsEnabled = false; };
-            ((Hyperlink)window.FindName("UserAgreementLink")).Click += (param0, param1) => { OpenExternal("https://www.setup-vendor.example/terms.html"); };
-            ((Hyperlink)window.FindName("PrivacyPolicyLink")).Click += (param0, param1) => { OpenExternal("https://www.setup-vendor.example/privacy.html"); };
-            customInstallButton.Click += (param0, param1) => { ToggleCustomInstall(); };
-            retryButton.Click += (param0, param1) =>
+            installButton.Click += (sender, eventArgs) => { BeginPreInstallAction("install"); };
+            agreementCheckBox.Checked += (sender, eventArgs) => { installButton.IsEnabled = true; };
+            agreementCheckBox.Unchecked += (sender, eventArgs) => { installButton.IsEnabled = false; };
+            ((Hyperlink)window.FindName("UserAgreementLink")).Click += (sender, eventArgs) => { OpenExternal("https://www.setup-vendor.example/terms.html"); };
+            ((Hyperlink)window.FindName("PrivacyPolicyLink")).Click += (sender, eventArgs) => { OpenExternal("https://www.setup-vendor.example/privacy.html"); };
+            customInstallButton.Click += (sender, eventArgs) => { ToggleCustomInstall(); };
+            retryButton.Click += (sender, eventArgs) =>
             {
                 window.Height = customInstallPanel.Visibility == Visibility.Visible ? 480 : 420;
                 installButton.IsEnabled = agreementCheckBox.IsChecked == true;
                 ShowPage(welcomePage);
             };
-            cancelButton.Click += (param0, param1) =>
+            cancelButton.Click += (sender, eventArgs) =>
             {
                 SignalHostedCancel();
                 window.Close();
             };
-            finishButton.Click += (param0, param1) => { BeginInstallAction("close"); };
-            launchButton.Click += (param0, param1) => { BeginInstallAction("open"); };
+            finishButton.Click += (sender, eventArgs) => { BeginInstallAction("close"); };
+            launchButton.Click += (sender, eventArgs) => { BeginInstallAction("open"); };
             window.Closing += (sender, eventArgs) =>
             {
                 if (completePage.Visibility == Visibility.Visible && !installActionPending && !completionExitAllowed)
@@ -183,7 +183,7 @@ namespace LormeTia.Installation
                 else SignalHostedCancel();
             };
 
-            window.ContentRendered += (param0, param1) =>
+            window.ContentRendered += (sender, eventArgs) =>
             {
                 if (preview && Array.IndexOf(Environment.GetCommandLineArgs(), "--preview-complete") >= 0)
                 {
@@ -773,12 +773,11 @@ namespace LormeTia.Installation
             installButton.IsEnabled = false;
             if (string.Equals(action, "install", StringComparison.Ordinal)) installButton.Content = "正在开始…";
             System.Windows.Threading.DispatcherTimer deadlineTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-            deadlineTimer.Tick += (param0, param1) => { deadlineTimer.Stop(); CompletePreInstallAction(action, requestId); };
+            deadlineTimer.Tick += (sender, eventArgs) => { deadlineTimer.Stop(); CompletePreInstallAction(action, requestId); };
             deadlineTimer.Start();
             Task.Factory.StartNew(() =>
                 {
-                    Dictionary<string, object> payload = BuildPreInstallActionPayload(action);
-                    TryPostPreInstallAction(payload);
+                    TryPostPreInstallAction(BuildPreInstallActionPayload(action));
                 }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default)
                 .ContinueWith(task =>
                 {
@@ -823,7 +822,7 @@ namespace LormeTia.Installation
             {
                 Interval = TimeSpan.FromSeconds(3)
             };
-            deadlineTimer.Tick += (param0, param1) =>
+            deadlineTimer.Tick += (sender, eventArgs) =>
             {
                 deadlineTimer.Stop();
                 CompleteInstallAction(action, requestId);
@@ -831,8 +830,7 @@ namespace LormeTia.Installation
             deadlineTimer.Start();
             Task.Factory.StartNew(() =>
                 {
-                    Dictionary<string, object> payload = BuildInstallActionPayload(action);
-                    TryPostInstallAction(payload);
+                    TryPostInstallAction(BuildInstallActionPayload(action));
                 }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default)
                 .ContinueWith(task =>
                 {
@@ -876,14 +874,13 @@ namespace LormeTia.Installation
 
         private Dictionary<string, object> BuildCurrentInstallerActionPayload(string action)
         {
-            Dictionary<string, object> payload = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "source", version ?? string.Empty },
                 { "installer_name", currentInstallerName },
                 { "computerInfo", ReadComputerInfo() },
                 { "action", action }
             };
-            return payload;
         }
 
         private string ResolveCurrentInstallerName(string installerName)
