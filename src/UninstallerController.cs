@@ -351,8 +351,8 @@ namespace LormeTia {
   private void FeatureRow(string icon,string title,string description,double x,double y,string color){
    Panel(x,y,42,42,color,color).CornerRadius=new CornerRadius(21);
    string path=icon=="♧"?"M3,10 L27,10 27,16 3,16 Z M5,16 L25,16 25,29 5,29 Z M15,10 L15,29 M15,10 C1,10 4,-3 10,4 Z M15,10 C29,10 26,-3 20,4 Z":icon=="ϟ"?"M17,0 L5,17 13,17 10,30 26,10 17,10 Z":icon=="◷"?"M15,1 A14,14 0 1 1 14.9,1 M15,5 L15,16 23,16":"M15,28 C-9,12 2,-4 15,8 C28,-4 39,12 15,28 Z";
-   string color2=icon=="♧"?"#F65D42":icon=="♥"?"#12BA7E":"#249CF5";
-   Viewbox glyph=new Viewbox{Child=new Path{Data=Geometry.Parse(path),Stroke=Brush(color2),StrokeThickness=1.8,Fill=(icon=="ϟ"||icon=="♥")?Brush(color2):Brushes.Transparent,StrokeLineJoin=PenLineJoin.Round}};Put(glyph,x+10,y+9,23,25);
+   string glyphColor=icon=="♧"?"#F65D42":icon=="♥"?"#12BA7E":"#249CF5";
+   Viewbox glyph=new Viewbox{Child=new Path{Data=Geometry.Parse(path),Stroke=Brush(glyphColor),StrokeThickness=1.8,Fill=(icon=="ϟ"||icon=="♥")?Brush(glyphColor):Brushes.Transparent,StrokeLineJoin=PenLineJoin.Round}};Put(glyph,x+10,y+9,23,25);
    Copy(title,x+57,y-1,220,16,"#172F50").FontWeight=FontWeights.SemiBold;Copy(description,x+57,y+25,230,12,"#7C90AD");
   }
   private void Reward(){
@@ -423,7 +423,7 @@ namespace LormeTia {
    string[] data={"M35,3 L10,34 Q8,38 13,38 L28,38 L25,60 L53,27 Q56,23 51,23 L36,23 Z","M12,13 L51,13 Q56,13 56,19 L56,32 M23,54 L12,54 Q7,54 7,48 L7,19 Q7,13 12,13 M19,6 L19,21 M43,6 L43,21 M8,28 L55,28 M59,46 A15,15 0 1 1 29,46 A15,15 0 1 1 59,46 M34,36 L54,56","M32,32 C17,9 3,18 3,32 C3,48 18,54 32,32 C46,10 61,16 61,32 C61,47 46,55 32,32","M32,3 Q43,10 56,12 L56,32 Q55,49 32,61 Q9,49 8,32 L8,12 Q22,10 32,3 Z","M23,48 C23,37 13,35 13,23 A19,19 0 1 1 51,23 C51,35 41,38 41,48 Z M24,54 L40,54 M27,60 L37,60"};
    Put(new Ellipse{Fill=Brush(backgrounds[index])},x,y,size,size);Canvas icon=new Canvas{Width=64,Height=64};icon.Children.Add(new Path{Data=Geometry.Parse(data[index]),Fill=(index==0||index==3)?Brush(colors[index]):Brushes.Transparent,Stroke=Brush(colors[index]),StrokeThickness=index==2?6:4,StrokeLineJoin=PenLineJoin.Round,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round});if(index==3)icon.Children.Add(new Path{Data=Geometry.Parse("M20,31 L29,40 L45,23"),Stroke=Brushes.White,StrokeThickness=5,StrokeLineJoin=PenLineJoin.Round});Put(new Viewbox{Child=icon},x+size*.22,y+size*.22,size*.56,size*.56);
   }
-  private void TokenCard(int index,string title,string text,double x,double y,double width,double height,bool paid){Panel(x,y,width,height,"#FEFFFF","#FFF0DF").CornerRadius=new CornerRadius(10);double iconSize=68;TokenIcon(index,x+17,y+10,iconSize);double textX=x+103;Copy(title,textX,y+15,width-(textX-x)-8,paid?15:title.Length>10?12:15,"#090E48").FontWeight=FontWeights.Bold;TextBlock detail=Copy(text,textX,y+45,width-(textX-x)-8,14,"#5976A8");detail.LineHeight=18;}
+  private void TokenCard(int index,string title,string text,double x,double y,double width,double height,bool paid){Panel(x,y,width,height,"#FEFFFF","#FFF0DF").CornerRadius=new CornerRadius(10);TokenIcon(index,x+17,y+10,68);double textX=x+103;Copy(title,textX,y+15,width-(textX-x)-8,paid?15:title.Length>10?12:15,"#090E48").FontWeight=FontWeights.Bold;TextBlock detail=Copy(text,textX,y+45,width-(textX-x)-8,14,"#5976A8");detail.LineHeight=18;}
   private void TokenDetail(){
    // paid covers audience 2 and unknown accounts, which get the wide layout with no claim panel.
    // cash is true only for audience 1.
@@ -432,13 +432,13 @@ namespace LormeTia {
    Path ribbon=new Path{Data=Geometry.Parse("M690,-60 C660,90 780,170 1040,10 L1040,180 C740,130 900,400 1030,450 L1030,590 C800,375 715,370 670,490 C700,260 1040,160 690,-60 Z"),Fill=Brush("#40FFE2BC"),IsHitTestVisible=false};Put(ribbon,0,0,998,590);
    Put(new Ellipse{Fill=Brush("#FFCF9E")},141,111,302,9);TextBlock title=Copy("觉得 Token 不够用？",44,54,paid?545:465,43,"#080D32");title.FontWeight=FontWeights.Black;
    Copy(paid?"按需补充就好，TaldaNo 不用包月，想用就充！":"其实，TaldaNo 让你更自由、更省心地使用 AI！",44,133,paid?700:555,20,"#111746").FontWeight=FontWeights.Bold;Copy(paid?"充值后立即到账，用多少算多少，没有自动续费，余额长期有效。":"按需充值、用多少算多少，没有包月捆绑，钱包无压力，想用就用。",44,169,paid?740:550,14,"#607DAD");
-   string[] values=audience!=0?new[]{cash?"按需充值，即充即用":"即充即用","不包月，不自动续费",cash?"余额长期有效，不按月清零":"余额长期有效，不清零","不绑套餐，消费自己掌控"}:new[]{"即充即用","不包月 不自动续费","余额永远有效","没有套路"};
-   string[] payments=audience!=0?new[]{"需要多少充多少\n充值后立即到账\n马上就能使用","没有强制套餐\n不担心忘记取消后\n继续扣款","充值的 Token 永久有效\n这个月没用完\n下个月照样能用","不需要为了某个功能\n购买整月套餐\n用多少算多少"}:new[]{"充值后立即到账\n马上就能使用","没有强制套餐\n完全按需使用","充值的 Token 长期有效\n不用担心过期浪费","公开透明的计费方式\n用多少算多少"};
+   string[] titles=audience!=0?new[]{cash?"按需充值，即充即用":"即充即用","不包月，不自动续费",cash?"余额长期有效，不按月清零":"余额长期有效，不清零","不绑套餐，消费自己掌控"}:new[]{"即充即用","不包月 不自动续费","余额永远有效","没有套路"};
+   string[] details=audience!=0?new[]{"需要多少充多少\n充值后立即到账\n马上就能使用","没有强制套餐\n不担心忘记取消后\n继续扣款","充值的 Token 永久有效\n这个月没用完\n下个月照样能用","不需要为了某个功能\n购买整月套餐\n用多少算多少"}:new[]{"充值后立即到账\n马上就能使用","没有强制套餐\n完全按需使用","充值的 Token 长期有效\n不用担心过期浪费","公开透明的计费方式\n用多少算多少"};
    // Cards form a 2×2 grid. Example: card 3 with paid width 365 sits at x = 44+375 = 419 and y =
    // 201+114 = 315.
-   double width=paid?365:264,height=105;for(int i=0;i<4;i++)TokenCard(i,values[i],payments[i],44+(i%2)*(width+10),201+(i/2)*(height+9),width,height,paid);
+   double width=paid?365:264,height=105;for(int i=0;i<4;i++)TokenCard(i,titles[i],details[i],44+(i%2)*(width+10),201+(i/2)*(height+9),width,height,paid);
    double tipY=429,tipWidth=paid?910:538;Panel(44,tipY,tipWidth,60,"#FFF7EC","#FFF0DF");TokenIcon(4,52,tipY+6,47);Copy("小贴士",103,tipY+6,100,16,"#111746").FontWeight=FontWeights.Bold;Copy(paid?"TaldaNo 采用按需充值模式，相比动辄上百元的包月会员，让你用多少付多少，更灵活也更省钱。":"相比动辄上百元的包月会员，TaldaNo 让你用多少付多少，更灵活也更省钱。",103,tipY+31,tipWidth-70,12,"#6280AE");
-   TextBlock heart=Copy("更灵活、更自由\n让每一次对话都有价值！♥",paid?559:449,109,paid?260:164,12,"#FF5927");heart.FontFamily=new FontFamily("KaiTi");heart.RenderTransform=new RotateTransform(-15);Path love=new Path{Data=Geometry.Parse("M0,35 Q70,-20 105,6 M94,-3 L105,6 L91,9"),Stroke=Brush("#FF732F"),Stretch=Stretch.Fill,StrokeThickness=3,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round};Put(love,paid?606:493,143,108,40);
+   TextBlock heart=Copy("更灵活、更自由\n让每一次对话都有价值！♥",paid?559:449,109,paid?260:164,12,"#FF5927");heart.FontFamily=new FontFamily("KaiTi");heart.RenderTransform=new RotateTransform(-15);Path arrow=new Path{Data=Geometry.Parse("M0,35 Q70,-20 105,6 M94,-3 L105,6 L91,9"),Stroke=Brush("#FF732F"),Stretch=Stretch.Fill,StrokeThickness=3,StrokeStartLineCap=PenLineCap.Round,StrokeEndLineCap=PenLineCap.Round};Put(arrow,paid?606:493,143,108,40);
    if(paid){TextBlock note=Copy("好工具\n不该被束缚\n用多少，你说了算！",790,144,208,18,"#DFAE78");note.FontFamily=new FontFamily("KaiTi");note.LineHeight=34;note.RenderTransform=new RotateTransform(-15);Path line=new Path{Data=Geometry.Parse("M0,38 Q63,0 133,0"),Stroke=Brush("#F3C997"),StrokeThickness=4};Put(line,831,270,137,40);}
    else{double panelX=audience==1?600:623,panelWidth=audience==1?382:357;Border giftPanel=Panel(panelX,17,panelWidth,audience==1?473:463,"#FFFCF7","#FFF6EB");giftPanel.CornerRadius=new CornerRadius(17);giftPanel.Effect=new DropShadowEffect{Color=Color.FromRgb(255,173,80),BlurRadius=30,ShadowDepth=0,Opacity=.22};
      if(!cash){Illustration("token-detail",638,32,327,231).Stretch=Stretch.Fill;Title("送你 ","5 元"," Token",638,270,327,29,"#FF4A13").TextAlignment=TextAlignment.Center;TextBlock giftCopy=Copy("我们希望你能继续体验 TaldaNo 的强大能力。\n这份 5 元 Token 已为你准备好，领取后即可使用。",638,316,327,14,"#6380AD");giftCopy.TextAlignment=TextAlignment.Center;giftCopy.LineHeight=21;}
@@ -470,12 +470,12 @@ namespace LormeTia {
    string[] examples={"“写一份工作总结”\n“生成一篇小红书笔记”\n“帮我润色一段文字”","“画一张产品宣传图”\n“生成一张朋友圈配图”\n“帮我设计一个海报”","“帮我做一份项目汇报PPT”\n“生成一份工作述职PPT”\n“把这段内容做成PPT”","“帮我写一个Python脚本”\n“解释这段代码的意思”\n“帮我修复这个报错”","“电脑运行慢怎么办”\n“帮我清理系统垃圾”\n“教我如何设置高性能模式”","“分析这只股票的走势”\n“解读最新的财经新闻”\n“帮我做一份行业分析报告”","“生成一个 5 秒的产品视频”\n“做一个短视频脚本”\n“把这张图做成动态视频”","“每天早上帮我总结新闻”\n“定时整理我的文件”\n“定时提醒我做重要的事”"};
    string[] backgrounds={"#F1FAFF","#FFF7F3","#F1FCF9","#F8F5FF","#FFFAEC","#FFF3F5","#F3F4FF","#EDFCF3"};string[] accents={"#3C9AFF","#F98772","#36B998","#9364F4","#D6AE68","#EF7594","#8B81EE","#49C597"};
    for(int index=0;index<8;index++){
-    int item=index;Canvas icon=new Canvas{Width=218,Height=143};FrameworkElement iconElement=DiscoverIcon(index);Canvas.SetLeft(iconElement,13);Canvas.SetTop(iconElement,11);icon.Children.Add(iconElement);
-    TextBlock heading=Label(featureNames[index],16,"#222952");heading.FontWeight=FontWeights.Bold;Canvas.SetLeft(heading,89);Canvas.SetTop(heading,17);icon.Children.Add(heading);
-    TextBlock description=Label(descriptions[index],12,"#5F7AAC");description.Width=125;Canvas.SetLeft(description,89);Canvas.SetTop(description,42);icon.Children.Add(description);
-    TextBlock arrow=Label("›",21,accents[index]);Canvas.SetLeft(arrow,201);Canvas.SetTop(arrow,5);icon.Children.Add(arrow);
-    TextBlock example=Label(examples[index],12,"#5C79A9");example.LineHeight=18;example.Width=194;Canvas.SetLeft(example,17);Canvas.SetTop(example,81);icon.Children.Add(example);
-    Button card=new Button{Content=icon,Padding=new Thickness(0),Background=new LinearGradientBrush(Colors.White,(Color)ColorConverter.ConvertFromString(backgrounds[index]),55),BorderBrush=Brushes.White,BorderThickness=new Thickness(1),HorizontalContentAlignment=HorizontalAlignment.Stretch};card.Effect=new DropShadowEffect{Color=Color.FromRgb(178,164,211),Opacity=.1,BlurRadius=12,ShadowDepth=3};card.Click+=(sender,e)=>OpenExample(featureNames[item]+" · 试试这样说",examples[item]);Put(card,36+(index%4)*235,187+(index/4)*158,224,149);detailCards.Add(card);
+    int item=index;Canvas content=new Canvas{Width=218,Height=143};FrameworkElement icon=DiscoverIcon(index);Canvas.SetLeft(icon,13);Canvas.SetTop(icon,11);content.Children.Add(icon);
+    TextBlock heading=Label(featureNames[index],16,"#222952");heading.FontWeight=FontWeights.Bold;Canvas.SetLeft(heading,89);Canvas.SetTop(heading,17);content.Children.Add(heading);
+    TextBlock description=Label(descriptions[index],12,"#5F7AAC");description.Width=125;Canvas.SetLeft(description,89);Canvas.SetTop(description,42);content.Children.Add(description);
+    TextBlock arrow=Label("›",21,accents[index]);Canvas.SetLeft(arrow,201);Canvas.SetTop(arrow,5);content.Children.Add(arrow);
+    TextBlock example=Label(examples[index],12,"#5C79A9");example.LineHeight=18;example.Width=194;Canvas.SetLeft(example,17);Canvas.SetTop(example,81);content.Children.Add(example);
+    Button card=new Button{Content=content,Padding=new Thickness(0),Background=new LinearGradientBrush(Colors.White,(Color)ColorConverter.ConvertFromString(backgrounds[index]),55),BorderBrush=Brushes.White,BorderThickness=new Thickness(1),HorizontalContentAlignment=HorizontalAlignment.Stretch};card.Effect=new DropShadowEffect{Color=Color.FromRgb(178,164,211),Opacity=.1,BlurRadius=12,ShadowDepth=3};card.Click+=(sender,e)=>OpenExample(featureNames[item]+" · 试试这样说",examples[item]);Put(card,36+(index%4)*235,187+(index/4)*158,224,149);detailCards.Add(card);
    }
    TextBlock cta=Copy("让 AI 成为你的生产力伙伴！",378,533,270,20,"#A279F6");cta.FontFamily=new FontFamily("KaiTi");cta.RenderTransform=new RotateTransform(-5);Put(new Path{Data=Geometry.Parse("M0,5 C30,33 45,-15 29,1 C14,18 47,25 65,12 L58,10 M65,12 L60,20"),Stroke=Brush("#B395FF"),StrokeThickness=1.8,Stretch=Stretch.Fill},584,535,68,23);primary=Button("✦  继续使用 TaldaNo  →",682,518,282,55,Keep,"purple");primary.Foreground=Brush("#8C5CFF");primary.Background=Gradient("#F1EAFF","#E2D6FF");
   }
@@ -605,7 +605,7 @@ namespace LormeTia {
   /// Back-navigation links stay enabled while a report is running, so the user can leave the page;
   /// the revision check then keeps the result off the new page.
   /// </summary>
-  private void LockReportPage(bool locked){foreach(UIElement child in body.Children){if(locked&&child is Button locatorButton&&Convert.ToString(locatorButton.Tag)=="back-navigation")continue;child.IsEnabled=!locked;}Find<Button>("Close").IsEnabled=!locked;}
+  private void LockReportPage(bool locked){foreach(UIElement child in body.Children){if(locked&&child is Button button&&Convert.ToString(button.Tag)=="back-navigation")continue;child.IsEnabled=!locked;}Find<Button>("Close").IsEnabled=!locked;}
   /// <summary>
   /// The key is a JSON array of tags and text, so different splits of tags and text cannot map to
   /// the same key.
@@ -621,10 +621,10 @@ namespace LormeTia {
    if(args.Length>3 && args[0]=="--uninstall-ui") clientVersion=args[3];
    // A blank data root keeps the LocalApplicationData default.
    if(args.Length>4 && args[0]=="--uninstall-ui" && !string.IsNullOrWhiteSpace(args[4])) clientDataRoot=args[4];
-   int version=Array.IndexOf(args,"--version");
-   if(version>=0 && version+1<args.Length) clientVersion=args[version+1];
-   int path=Array.IndexOf(args,"--uninstaller");
-   if(path>=0 && path+1<args.Length) uninstallerPath=args[path+1];
+   int versionIndex=Array.IndexOf(args,"--version");
+   if(versionIndex>=0 && versionIndex+1<args.Length) clientVersion=args[versionIndex+1];
+   int uninstallerIndex=Array.IndexOf(args,"--uninstaller");
+   if(uninstallerIndex>=0 && uninstallerIndex+1<args.Length) uninstallerPath=args[uninstallerIndex+1];
   }
   private void QueueUninstallReport(){
    // The key is remembered before sending, so repeated uninstall attempts send the same answers
