@@ -608,17 +608,17 @@ namespace LormeTia
             // otherwise make the decay term vanish. For example, a 2 s pause counts as only 0.1 s.
             double elapsed = Math.Max(0.001, Math.Min(0.1, (now - lastInstallProgressTickUtc).TotalSeconds));
             lastInstallProgressTickUtc = now;
-            if (!string.IsNullOrWhiteSpace(installControlPath) && now >= nextInstallStatePollUtc)
+            if (!installCompletionPending && !string.IsNullOrWhiteSpace(installControlPath) && now >= nextInstallStatePollUtc)
             {
                 nextInstallStatePollUtc = now.AddMilliseconds(100);
                 StringBuilder stepBuffer = new StringBuilder(16);
                 GetPrivateProfileString("progress", "step", string.Empty, stepBuffer, (uint)stepBuffer.Capacity, installControlPath);
                 int step;
-                // Only a strictly higher step is accepted, and none once the result has set the bar
-                // to 100, so a stale or rewritten value in the control file can never move the
-                // progress backwards. The step is capped at 7, the final step that the tables and
-                // UpdateProgress know about.
-                if (!installCompletionPending && int.TryParse(stepBuffer.ToString(), out step) && step > currentInstallStep)
+                // No step is read once the result has set the bar to 100, and only a strictly
+                // higher step is accepted, so a stale or rewritten value in the control file can
+                // never move the progress backwards. The step is capped at 7, the final step that
+                // the tables and UpdateProgress know about.
+                if (int.TryParse(stepBuffer.ToString(), out step) && step > currentInstallStep)
                 {
                     currentInstallStep = Math.Min(7, step);
                     minimumInstallProgress = GetCompletedInstallProgress(currentInstallStep);

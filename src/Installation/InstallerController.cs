@@ -607,13 +607,13 @@ namespace LormeTia.Installation
             double elapsedSeconds = Math.Max(0.001, Math.Min(0.1, (now - lastInstallProgressTickUtc).TotalSeconds));
             lastInstallProgressTickUtc = now;
 
-            if (!string.IsNullOrWhiteSpace(installControlPath) && now >= nextInstallStatePollUtc)
+            if (!installCompletionPending && !string.IsNullOrWhiteSpace(installControlPath) && now >= nextInstallStatePollUtc)
             {
                 nextInstallStatePollUtc = now.AddMilliseconds(100);
                 StringBuilder buffer = new StringBuilder(16);
                 GetPrivateProfileString("progress", "step", string.Empty, buffer, (uint)buffer.Capacity, installControlPath);
                 int step;
-                if (!installCompletionPending && int.TryParse(buffer.ToString(), out step) && step > currentInstallStep)
+                if (int.TryParse(buffer.ToString(), out step) && step > currentInstallStep)
                 {
                     currentInstallStep = Math.Min(7, step);
                     minimumInstallProgress = GetCompletedInstallProgress(currentInstallStep);
